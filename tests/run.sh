@@ -9,7 +9,7 @@ port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0));
 python3 stubs/apns_server.py "$port" "$tmp" 2> "$tmp/server.log" &
 server=$!
 trap 'kill $server; rm -rf "$tmp"' EXIT
-until (echo > "/dev/tcp/127.0.0.1/$port") 2> /dev/null; do sleep 0.2; done
+until (echo > "/dev/tcp/127.0.0.1/$port") 2> /dev/null; do kill -0 $server || exit 1; sleep 0.2; done
 export SSL_CERT_FILE=$tmp/server.pem
 passed=0 failed=0
 
