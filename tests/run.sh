@@ -2,8 +2,7 @@
 # Builds APNs-Cert-Upload and runs its job against the stand-in server (stubs/apns_server.py).
 cd "$(dirname "$0")/.."
 dotnet build src/milaro/APNs-Cert-Upload -nologo -v q || exit 1
-root=$PWD
-app=$root/src/milaro/APNs-Cert-Upload/bin/Debug/net10.0/APNs-Cert-Upload.dll
+app=$PWD/src/milaro/APNs-Cert-Upload/bin/Debug/net10.0/APNs-Cert-Upload.dll
 tmp=$(mktemp -d)
 port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
 python3 stubs/apns_server.py "$port" "$tmp" 2> "$tmp/server.log" &
@@ -15,11 +14,11 @@ passed=0 failed=0
 
 # Runs the program in a new working folder $tmp/$1 with the rest as its arguments: sets $out and $rc.
 upload() {
-    mkdir "$tmp/$1" && cd "$tmp/$1" || return
+    local dir=$tmp/$1
     shift
-    out=$(dotnet "$app" "$@" 2>&1)
+    mkdir "$dir"
+    out=$(cd "$dir" && dotnet "$app" "$@" 2>&1)
     rc=$?
-    cd "$root"
 }
 
 check() {
@@ -28,7 +27,7 @@ check() {
 
 printf 'csr=MIIBtest&bundle=com.example.app&version=2' > "$tmp/csr.txt"
 upload job "https://localhost:$port/" ../csr.txt response.txt 1.0
-check "the job" '[ $rc = 0 ] && [ "${out: -3}" = End ] && [[ $out == *"$(< job/response.txt)End" ]] &&
+check "the job" '[ $rc = 0 ] && [[ $out == *"$(< job/response.txt)End" ]] &&
     [[ $(< job/response.txt) == *"Message:$(< job/apnscsr.message)" ]] &&
     [ "$(base64 -d job/apnscsr.message)" = "$(< csr.txt)" ]'
 
