@@ -25,11 +25,7 @@ namespace APNs_Cert_Upload
 
             var certificate_message_file_path = "apnscsr.message";
             var cert_pfx_file_path = "apcert.pfx";
-            string cert_pfx_file_password = "";
-            {
-                char[] p_arr = "PFX_PASSWORD_PLACEHOLDER".ToCharArray();
-                cert_pfx_file_password = new string(p_arr);
-            }
+            var cert_pfx_file_password = "PFX_PASSWORD_PLACEHOLDER";
 
             /* Load certificate file in resource */
 
