@@ -31,7 +31,7 @@ namespace APNs_Cert_Upload
 
             X509Certificate2 cert = null;
             {
-                Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(cert_pfx_file_path);
+                Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(cert_pfx_file_path);
                 Byte[] arr = new Byte[stream.Length];
                 stream.Read(arr, 0, arr.Length);
 
